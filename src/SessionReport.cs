@@ -31,3 +31,29 @@ public sealed class PbSnapshot
     public string YTitle = "", Source = "";
     public bool ShowRight = true;
 }
+
+/// <summary>Last recording frequency response measurement.</summary>
+public sealed class RecSnapshot
+{
+    public List<FrChart.Series> Series = new();
+    public bool Auto;
+    public string Source = "";
+}
+
+/// <summary>Last head azimuth measurement.</summary>
+public sealed class AzSnapshot
+{
+    public double PhaseDeg, DelayUs, FreqHz, LevelL, LevelR, ZoneUs, RangeDeg;
+    public List<Pt> Trace = new();      // (s, °)
+    public string Source = "";
+}
+
+/// <summary>Measurements of this session and the report's free-text fields.</summary>
+public static class SessionReport
+{
+    public static WfSnapshot? Wf;
+    public static PbSnapshot? Pb;
+    public static RecSnapshot? Rec;
+    public static AzSnapshot? Az;
+    public static string Customer = "", Deck = "", Serial = "", Date = "", Notes = "";
+}

@@ -36,7 +36,7 @@ public sealed class MechProfile
 
     /// <summary>Pričakovane frekvence delov pri dani hitrosti (razmerje
     /// glede na nominalno).</summary>
-    public IEnumerable<(double, string Sl, string En)> Expected(double speedRatio = 1)
+    public IEnumerable<(double Hz, string SlCause, string EnCause)> Expected(double speedRatio = 1)
     {
         // speedRatio scales linear tape speed, so every expected frequency scales with it.
         double v = NominalTapeMmS * speedRatio;
@@ -61,9 +61,9 @@ public sealed class MechProfile
     }
 
     /// <summary>Najbližji pričakovani del k vrhu, če je znotraj tolerance.</summary>
-    public (double, string Sl, string En)? Match(double peakHz, double speedRatio = 1, double tolHz = 0.12)
+    public (double Hz, string SlCause, string EnCause)? Match(double peakHz, double speedRatio = 1, double tolHz = 0.12)
     {
-        (double, string Sl, string En)? best = null;
+        (double Hz, string SlCause, string EnCause)? best = null;
         foreach (var e in Expected(speedRatio))
         {
             // Zero-frequency entries never match.

@@ -753,7 +753,7 @@ public partial class WfsView : UserControl, IDisposable
 				_speed[i].Y.ToString("0.0000", CultureInfo.InvariantCulture),
 				_wf[i].Y.ToString("0.0000", CultureInfo.InvariantCulture),
 				_pk[i].Y.ToString("0.0000", CultureInfo.InvariantCulture)));
-		string path = OutName.Next(OutDir(), "WFS Screen", ".csv", fresh: true);
+		string path = OutName.Next(OutDir(), "WFS Screen", ".csv", pair: true);
 		File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));  // UTF-8 s BOM
 		StatusText.Text = Loc.T("wfs.saved") + path;
 	}
