@@ -7,5 +7,12 @@ namespace TalriNor
     /// </summary>
     public partial class App : Application
     {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            // before MainWindow (StartupUri) opens
+            AppSettings.Load();
+            License.Load();
+            base.OnStartup(e);
+        }
     }
 }

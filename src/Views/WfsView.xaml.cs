@@ -94,7 +94,7 @@ public partial class WfsView : UserControl, IDisposable
 		TimeTitle.Text = Loc.T("wfs.time");
 		WinLabel.Text = Loc.T("wfs.window");
 		WinAll.Content = Loc.T("wfs.all");
-		WfTitle.Text = Loc.T("");
+		WfTitle.Text = Loc.T("wfs.wf");
 		ModeLabel.Text = Loc.T("wfs.mode");
 		ModeWrms.Content = Loc.T("wfs.wrms");
 		ModeWpk.Content = Loc.T("wfs.wpk");
