@@ -20,5 +20,20 @@ public class OutNameTests : IDisposable
         Assert.Equal($"X_{Day};01.csv", Path.GetFileName(csv));
         File.WriteAllText(csv, "");
         Assert.Equal($"X_{Day};02.csv", Path.GetFileName(OutName.Next(_dir, "X", ".csv", pair: true)));
+        // the next screenshot and its CSV share a number again
+        Touch($"X_{Day};03.png");
+        Assert.Equal($"X_{Day};03.csv", Path.GetFileName(OutName.Next(_dir, "X", ".csv", pair: true)));
+    }
+
+    [Fact]
+    public void NumbersWithinADayIgnoringOtherNamesAndGrowingPast99()
+    {
+        Assert.Equal($"X_{Day};01.png", Path.GetFileName(OutName.Next(_dir, "X", ".png")));
+        Touch($"X_{Day};01.png");
+        Touch($"Y_{Day};07.png");
+        Touch($"X_{Day};ab.png");
+        Assert.Equal($"X_{Day};02.png", Path.GetFileName(OutName.Next(_dir, "X", ".png")));
+        Touch($"X_{Day};99.png");
+        Assert.Equal($"X_{Day};100.png", Path.GetFileName(OutName.Next(_dir, "X", ".png")));
     }
 }

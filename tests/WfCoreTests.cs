@@ -55,7 +55,7 @@ public class WfCoreTests
         Feed(core, 48000, 8, t => Mod(t, 40));
         var s = core.Snapshot;
         Assert.InRange(s.Urms, 0.0707 * 0.9, 0.0707 * 1.1);
-        Assert.True(s.Wrms < 0.5 * s.Urms);
+        Assert.InRange(s.Wrms / s.Urms, 0.22, 0.4);   // IEC 60386: about −10 dB at 40 Hz
     }
 
     [Fact]
