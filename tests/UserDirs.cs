@@ -14,5 +14,6 @@ static class UserDirs
         // GetFolderPath gives "" for a folder that does not exist
         Directory.CreateDirectory(Path.Combine(home, ".config"));
         Directory.CreateDirectory(Path.Combine(home, "Documents"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(home, true);
     }
 }
