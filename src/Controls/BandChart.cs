@@ -79,8 +79,9 @@ public class BandChart : FrameworkElement
             InvalidateVisual();
         };
         // The timer is stopped on unload so it does not keep ticking and redrawing a control that
-        // is no longer shown.
+        // is no longer shown, and started again when the control is shown with a live band.
         Unloaded += (_, _) => _anim.Stop();
+        Loaded += (_, _) => { if (_liveBand >= 0) _anim.Start(); };
     }
 
     private double Approach(double cur, double target, double bot)

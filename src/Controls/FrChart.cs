@@ -62,13 +62,13 @@ public sealed class FrChart : FrameworkElement
         if (_auto)
         {
             double p = double.NegativeInfinity, n = double.PositiveInfinity;
-            foreach (var s in _s) foreach (var c in new[] { s.L, s.R })
+            foreach (var s in _s) foreach (var (c, f) in new[] { (s.L, s.F), (s.R, s.FR ?? s.F) })
             {
                 if (c == null) continue;
                 // Only 20 Hz to 20 kHz points set the auto range, so out-of-band values cannot
                 // stretch the scale; NaN points are skipped.
-                for (int k = 0; k < c.Length && k < s.F.Length; k++)
-                    if (!double.IsNaN(c[k]) && s.F[k] >= 20 && s.F[k] <= 20000)
+                for (int k = 0; k < c.Length && k < f.Length; k++)
+                    if (!double.IsNaN(c[k]) && f[k] >= 20 && f[k] <= 20000)
                     { p = Math.Max(p, c[k]); n = Math.Min(n, c[k]); }
             }
             // Auto range pads the peak by 3 dB and rounds out to 10 dB steps, keeps the span
@@ -157,8 +157,15 @@ public sealed class FrChart : FrameworkElement
                     double q = Math.Abs(Math.Log(s.F[i] / 300));
                     if (q < d) { d = q; near = i; }
                 }
+                // R on its own FR axis takes its point nearest 300 Hz there.
+                var fr = s.FR ?? s.F; int nearR = near; d = double.MaxValue;
+                for (int i = 0; i < fr.Length; i++)
+                {
+                    double q = Math.Abs(Math.Log(fr[i] / 300));
+                    if (q < d) { d = q; nearR = i; }
+                }
                 double v1 = s.L != null && near < s.L.Length ? s.L[near] : double.NaN;
-                double v2 = s.R != null && near < s.R.Length ? s.R[near] : double.NaN;
+                double v2 = s.R != null && nearR < s.R.Length ? s.R[nearR] : double.NaN;
                 // Use whichever channel has a value; with both, the higher one, so the label
                 // clears both curves.
                 double lab = double.IsNaN(v1) ? v2 : double.IsNaN(v2) ? v1 : Math.Max(v1, v2);
@@ -175,7 +182,7 @@ public sealed class FrChart : FrameworkElement
         var kr = Txt("Rch", 12, Frozen(new SolidColorBrush(ColR)));
         // Key is right-aligned inside the frame; its width drops the "/ Rch" part when no series
         // has R.
-        double kx = L + R - kl.Width - slash.Width - (any ? kr.Width : 0) - 8;
+        double kx = L + R - kl.Width - (any ? slash.Width + kr.Width : 0) - 8;
         dc.DrawText(kl, new(kx, T + 4));
         if (any) { dc.DrawText(slash, new(kx + kl.Width, T + 4)); dc.DrawText(kr, new(kx + kl.Width + slash.Width, T + 4)); }
         if (Caption.Length > 0) dc.DrawText(Txt(Caption, 14, GoldBrush), new(L, 8));

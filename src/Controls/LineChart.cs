@@ -172,9 +172,8 @@ public class LineChart : FrameworkElement
                 for (int i = 0; i < n; i++)
                 {
                     var q = pts[i];
-                    // Only NaN is skipped here; infinite values are not filtered as in the direct
-                    // path.
-                    if (double.IsNaN(q.Y)) continue;
+                    // NaN and infinite values are skipped, as in the direct path.
+                    if (double.IsNaN(q.Y) || double.IsInfinity(q.Y)) continue;
                     // Points are binned by screen column, so decimation follows LogX; points
                     // outside the x range fall outside 0..cols-1 and are dropped.
                     int c = (int)(mx(q.X) - L);

@@ -71,7 +71,7 @@ public class ReportChart : FrameworkElement
             {
                 var bins = new List<Point>();
                 // k starts at long.MinValue so the first real point always opens a new bucket.
-                double sum = 0, tsum = 0; int cnt = 0; long k = long.MinValue;
+                double sum = 0, tsum = 0; int cnt = 0; long k = long.MinValue; bool gap = false;
                 void Flush()
                 {
                     if (cnt > 0) bins.Add(new Point(tsum / cnt, sum / cnt));
@@ -80,13 +80,12 @@ public class ReportChart : FrameworkElement
                 for (int i = 0; i < n; i++)
                 {
                     Point p = pts[i];
-                    // NaN points are skipped while binning, so gaps inside one bucket vanish. Gaps
-                    // longer than a unit still show, because no bin is emitted for the empty
-                    // buckets.
-                    if (double.IsNaN(p.Y)) continue;
+                    // NaN points are skipped while binning, so gaps inside one bucket vanish. A gap
+                    // that leaves whole buckets empty gets a NaN bin, which breaks the line below.
+                    if (double.IsNaN(p.Y)) { gap = true; continue; }
                     long kk = (long)Math.Floor(p.X);
-                    if (kk != k) { Flush(); k = kk; }
-                    sum += p.Y; tsum += p.X; cnt++;
+                    if (kk != k) { Flush(); if (gap && kk > k + 1) bins.Add(new Point(double.NaN, double.NaN)); k = kk; }
+                    sum += p.Y; tsum += p.X; cnt++; gap = false;
                 }
                 Flush();
                 draw = bins;
