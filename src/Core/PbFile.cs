@@ -30,7 +30,8 @@ public sealed class PbRecorder : IDisposable
     {
         // After Stop, late callbacks are dropped instead of throwing on the completed collection.
         if (_stopped) return;
-        _q.TryAdd((buf, n, ch));
+        // A callback that passed the check while Stop completed the queue drops its block too.
+        try { _q.TryAdd((buf, n, ch)); } catch (InvalidOperationException) { }
     }
 
     private void Work()

@@ -239,7 +239,11 @@ public partial class WfsView : UserControl, IDisposable
 	void Ref_Checked(object sender, RoutedEventArgs e)
 	{
 		_refHz = TagVal(sender);
-		if (_ready && _running && _core != null) StartCapture();
+		if (_ready && _running && _core != null && StartCapture() is { } err)
+		{
+			Stop();
+			StatusText.Text = Loc.T("wfs.asioerr") + err;
+		}
 	}
 
 	// ---- zdroj ---------------------------------------------------------
@@ -251,7 +255,11 @@ public partial class WfsView : UserControl, IDisposable
 	void Chan_Checked(object sender, RoutedEventArgs e)
 	{
 		_chan = (int)TagVal(sender);
-		if (_ready && _running && _core != null) StartCapture();
+		if (_ready && _running && _core != null && StartCapture() is { } err)
+		{
+			Stop();
+			StatusText.Text = Loc.T("wfs.asioerr") + err;
+		}
 	}
 
 	/// <summary>Spustí ASIO a vrátí chybu (nebo null).</summary>
