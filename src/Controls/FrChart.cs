@@ -149,21 +149,20 @@ public sealed class FrChart : FrameworkElement
             if (s.Label.Length > 0)
             {
                 // Put the label above the higher curve near 300 Hz.
-                int near = 0; double d = double.MaxValue;
-                for (int i = 0; i < s.F.Length; i++)
+                static int Near(double[] f)
                 {
-                    // Nearest point to 300 Hz on a log scale. With an empty F, near stays 0 and
-                    // the bounds checks below yield NaN, so no label is drawn.
-                    double q = Math.Abs(Math.Log(s.F[i] / 300));
-                    if (q < d) { d = q; near = i; }
+                    int near = 0; double d = double.MaxValue;
+                    for (int i = 0; i < f.Length; i++)
+                    {
+                        // Nearest point to 300 Hz on a log scale. With an empty axis, near stays 0
+                        // and the bounds checks below yield NaN, so no label is drawn.
+                        double q = Math.Abs(Math.Log(f[i] / 300));
+                        if (q < d) { d = q; near = i; }
+                    }
+                    return near;
                 }
                 // R on its own FR axis takes its point nearest 300 Hz there.
-                var fr = s.FR ?? s.F; int nearR = near; d = double.MaxValue;
-                for (int i = 0; i < fr.Length; i++)
-                {
-                    double q = Math.Abs(Math.Log(fr[i] / 300));
-                    if (q < d) { d = q; nearR = i; }
-                }
+                int near = Near(s.F), nearR = Near(s.FR ?? s.F);
                 double v1 = s.L != null && near < s.L.Length ? s.L[near] : double.NaN;
                 double v2 = s.R != null && nearR < s.R.Length ? s.R[nearR] : double.NaN;
                 // Use whichever channel has a value; with both, the higher one, so the label

@@ -239,11 +239,7 @@ public partial class WfsView : UserControl, IDisposable
 	void Ref_Checked(object sender, RoutedEventArgs e)
 	{
 		_refHz = TagVal(sender);
-		if (_ready && _running && _core != null && StartCapture() is { } err)
-		{
-			Stop();
-			StatusText.Text = Loc.T("wfs.asioerr") + err;
-		}
+		RestartCapture();
 	}
 
 	// ---- zdroj ---------------------------------------------------------
@@ -255,11 +251,15 @@ public partial class WfsView : UserControl, IDisposable
 	void Chan_Checked(object sender, RoutedEventArgs e)
 	{
 		_chan = (int)TagVal(sender);
-		if (_ready && _running && _core != null && StartCapture() is { } err)
-		{
-			Stop();
-			StatusText.Text = Loc.T("wfs.asioerr") + err;
-		}
+		RestartCapture();
+	}
+
+	/// <summary>Restarts a live run's capture; a failed restart stops the run and shows the error.</summary>
+	void RestartCapture()
+	{
+		if (!_ready || !_running || _core == null || StartCapture() is not { } err) return;
+		Stop();
+		StatusText.Text = Loc.T("wfs.asioerr") + err;
 	}
 
 	/// <summary>Spustí ASIO a vrátí chybu (nebo null).</summary>
