@@ -157,38 +157,38 @@ public sealed class AzimuthCore
             if (m > best) { best = m; bk = k; }
         }
         // šumni pod: povprečna moč v pasu izven vrha
-        double med = 0; int cnt = 0;
+        double noise = 0; int cnt = 0;
         for (int k = bmin; k <= bmax; k++)
             if (Math.Abs(k - bk) > 6)
             {
-                med += _re1[k] * _re1[k] + _im1[k] * _im1[k] + _re2[k] * _re2[k] + _im2[k] * _im2[k];
+                noise += _re1[k] * _re1[k] + _im1[k] * _im1[k] + _re2[k] * _re2[k] + _im2[k] * _im2[k];
                 cnt++;
             }
         // The 1e-30 floor keeps the noise test defined when the whole band is near the peak.
-        med = cnt > 0 ? med / cnt : 1e-30;
+        noise = cnt > 0 ? noise / cnt : 1e-30;
 
         // križni spekter L·R* ter moči L, R in L+R v vrh ±2 bina
-        double sx = 0, sy = 0, sn = 0, dn = 0, num = 0;
+        double sx = 0, sy = 0, powL = 0, powR = 0, powS = 0;
         for (int k = bk - 2; k <= bk + 2; k++)
         {
             double ar = _re1[k], ai = _im1[k];
             double br = _re2[k], bi = _im2[k];
             sx += ar * br + ai * bi;
             sy += ai * br - ar * bi;
-            sn += ar * ar + ai * ai;
-            dn += br * br + bi * bi;
+            powL += ar * ar + ai * ai;
+            powR += br * br + bi * bi;
             double qr = ar + br, qi = ai + bi;
-            num += qr * qr + qi * qi;
+            powS += qr * qr + qi * qi;
         }
 
         // amplituda iz moči okrog vrha; faktor 32/(3N²) za Hann okno
         double scale = 32.0 / (3.0 * n * n);
-        double ampL = Math.Sqrt(sn * scale);
-        double ampR = Math.Sqrt(dn * scale);
-        double ampS = Math.Sqrt(num * scale);
+        double ampL = Math.Sqrt(powL * scale);
+        double ampR = Math.Sqrt(powR * scale);
+        double ampS = Math.Sqrt(powS * scale);
 
         // oba kanala nad pragom in vrh dovolj nad šumom
-        if (!(ampL > 0.001 && ampR > 0.001 && sn + dn > 100 * med * 5))
+        if (!(ampL > 0.001 && ampR > 0.001 && powL + powR > 100 * noise * 5))
             { Publish(res, false); return; }
 
         double mag = Math.Sqrt(sx * sx + sy * sy);
@@ -198,16 +198,16 @@ public sealed class AzimuthCore
         double dbL = Db(ampL), dbR = Db(ampR), dbS = Db(ampS);
 
         // parabolična interpolacija vrha v logaritmu moči
-        double Ff = bk * binHz;
+        double fHz = bk * binHz;
         double l0 = Math.Log(Math.Max(P(bk - 1), 1e-30));
         double l1 = Math.Log(Math.Max(P(bk), 1e-30));
         double l2 = Math.Log(Math.Max(P(bk + 1), 1e-30));
         double den = l0 - 2 * l1 + l2;
         if (Math.Abs(den) > 1e-12)
-            Ff = (bk + Math.Max(-0.5, Math.Min(0.5, 0.5 * (l0 - l2) / den))) * binHz;
+            fHz = (bk + Math.Max(-0.5, Math.Min(0.5, 0.5 * (l0 - l2) / den))) * binHz;
         if (!_have)
         {
-            _ux = cu; _uy = cv; _dbL = dbL; _dbR = dbR; _dbS = dbS; _fHz = Ff;
+            _ux = cu; _uy = cv; _dbL = dbL; _dbR = dbR; _dbS = dbS; _fHz = fHz;
             _have = true;
         }
         else
@@ -219,14 +219,14 @@ public sealed class AzimuthCore
             _dbL = 0.6 * _dbL + 0.4 * dbL;
             _dbR = 0.6 * _dbR + 0.4 * dbR;
             _dbS = 0.6 * _dbS + 0.4 * dbS;
-            _fHz = 0.6 * _fHz + 0.4 * Ff;
+            _fHz = 0.6 * _fHz + 0.4 * fHz;
         }
 
         double ang = Math.Atan2(_uy, _ux) * 180.0 / Math.PI;
         // Example: 90° at 10 kHz is 0.25 of a period, 25 µs.
         double delayUs = ang / (360.0 * _fHz) * 1e6;
 
-        var fg = new AzimuthResult
+        var result = new AzimuthResult
         {
             Valid = true,
             FreqHz = _fHz,
@@ -238,7 +238,7 @@ public sealed class AzimuthCore
             PeakLDb = Db(pkL),
             PeakRDb = Db(pkR),
         };
-        Publish(fg, true);
+        Publish(result, true);
     }
 
     private void Publish(AzimuthResult r, bool valid)

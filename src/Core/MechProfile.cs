@@ -67,12 +67,12 @@ public sealed class MechProfile
         foreach (var e in Expected(speedRatio))
         {
             // Zero-frequency entries never match.
-            if (e.Item1 <= 0) continue;
-            if (best == null || Math.Abs(e.Item1 - peakHz) < Math.Abs(best.Value.Item1 - peakHz))
+            if (e.Hz <= 0) continue;
+            if (best == null || Math.Abs(e.Hz - peakHz) < Math.Abs(best.Value.Hz - peakHz))
                 best = e;
         }
         // Returns the nearest part only within tolHz, default 0.12 Hz; otherwise null.
-        if (best is { } b && Math.Abs(b.Item1 - peakHz) <= tolHz)
+        if (best is { } b && Math.Abs(b.Hz - peakHz) <= tolHz)
             return b;
         return null;
     }

@@ -15,10 +15,6 @@ public sealed class PbCore
     /// Index 18 of Centers is n = 0, i.e. exactly 1000 Hz, because Centers starts at n = −18.
     /// </summary>
     public const int RefBand = 18;             // 1 kHz（Centers 中 n=0）
-    /// <summary>
-    /// Besides the sweep-rate floor in FinalizeFrame, Bands reuses this value as the minimum log10
-    /// spread of points before it fits a line.
-    /// </summary>
     private const double MinRateOctPerS = 0.02; // 掃頻速率下限（倍頻/s）
     /// <summary>
     /// Applied as a power ratio: 10^(20/10) = 100, so the summed peak window must be at least 100
@@ -96,12 +92,12 @@ public sealed class PbCore
     /// </summary>
     public double Seconds { get { lock (_lock) return (double)_ch[0].Total * _dec / Fs; } }
     /// <summary>尖峰 dB（每次 Push 以 0.97 衰減的包絡）。</summary>
-    public double PeakDb(int ch) { lock (_lock) return MinSnrDb * Math.Log10(Math.Max(_ch[ch].Peak, 1e-9)); }
+    public double PeakDb(int ch) { lock (_lock) return 20 * Math.Log10(Math.Max(_ch[ch].Peak, 1e-9)); }
     /// <summary>
     /// Reports the larger of the per-channel counts, so one channel may hold fewer points than
     /// this.
     /// </summary>
-    public int PointCount { get { lock (_lock) return System.Linq.Enumerable.Max(_ch, c => c.Points.Count); } }
+    public int PointCount { get { lock (_lock) return _ch.Max(c => c.Points.Count); } }
     public FrPoint[] Points(int ch) { lock (_lock) return _ch[ch].Points.ToArray(); }
     /// <summary>
     /// 推入一段交錯樣本。
@@ -176,7 +172,7 @@ public sealed class PbCore
         // The frame time is the centre of the analysed block, in decoded-rate seconds.
         double t = (st.Total - N / 2.0) / Fd;
         var r = new Raw { T = t, K = kStar, Snr = snr, Med = med,
-                          P = snr >= Math.Pow(10.0, PbCore.MinSnrDb / 10.0) ? p : null };
+                          P = snr >= Math.Pow(10.0, MinSnrDb / 10.0) ? p : null };
         lock (_lock)
         {
             st.Raws.Add(r);
@@ -212,7 +208,7 @@ public sealed class PbCore
         // Max(1, K) avoids division by zero at bin 0.
         double rate = b > a ? dk / Math.Max(1, r.K) / Math.Log(2) / dt : 0;
         // 非步進模式：掃頻速率過低的帧捨棄。
-        if (!StepsMode && rate < PbCore.MinRateOctPerS) return;
+        if (!StepsMode && rate < MinRateOctPerS) return;
         double dF = b > a ? dk * _bw / dt : 0;
         // W is the tone's frequency travel during one N-sample frame, in Hz; it is 0 in steps
         // mode.
@@ -251,7 +247,7 @@ public sealed class PbCore
         double db = 10 * Math.Log10(4 * wSum / (N * _sw2));
         st.Points.Add(new FrPoint(r.T, f, db));
     }
-    public static readonly double[] Centers = System.Linq.Enumerable.Range(-18, 33).Select(n => 1000.0 * Math.Pow(10, n / 10.0)).ToArray();
+    public static readonly double[] Centers = Enumerable.Range(-18, 33).Select(n => 1000.0 * Math.Pow(10, n / 10.0)).ToArray();
     public static readonly string[] Labels = { "16", "20", "25", "31.5", "40", "50", "63", "80", "100", "125", "160", "200", "250", "315", "400", "500", "630", "800", "1k", "1.25k", "1.6k", "2k", "2.5k", "3.15k", "4k", "5k", "6.3k", "8k", "10k", "12.5k", "16k", "20k", "25k" };
 
     /// <summary>Per-band PEAK dB over an arbitrary point set: the largest dB of the
@@ -299,10 +295,10 @@ public sealed class PbCore
             double den = n * sxx - sx * sx;
             // The intercept fit requires at least 3 points, an x spread above 0.02 decades, and a
             // non-degenerate denominator.
-            if (n >= 3 && xmax - xmin > MinRateOctPerS && Math.Abs(den) > 1e-12)
+            if (n >= 3 && xmax - xmin > 0.02 && Math.Abs(den) > 1e-12)
             {
-                double slop = (n * sxy - sx * sy) / den;
-                double intercept = (sy - slop * sx) / n;
+                double slope = (n * sxy - sx * sy) / den;
+                double intercept = (sy - slope * sx) / n;
                 o[i] = intercept;
             }
             else

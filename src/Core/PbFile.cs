@@ -1,6 +1,5 @@
 using System;
 using NAudio.Wave;
-using TalriNor.Core;
 
 namespace TalriNor.Core;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using TalriNor.Core;
 
 namespace TalriNor.Core;
 
@@ -10,5 +9,5 @@ namespace TalriNor.Core;
 public static class RecAnalysis
 {
     // log₂ f 刻度：10 Hz × 2^(i/24)，共 277 點（10 Hz–約 29 kHz）
-    public static readonly double[] Grid = System.Linq.Enumerable.Range(0, 277).Select(i => 10.0 * Math.Pow(2, i / 24.0)).ToArray();
+    public static readonly double[] Grid = Enumerable.Range(0, 277).Select(i => 10.0 * Math.Pow(2, i / 24.0)).ToArray();
 }
