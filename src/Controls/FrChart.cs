@@ -51,14 +51,14 @@ public sealed class FrChart : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        double W = ActualWidth, H = ActualHeight, L, R, T, B;
+        double W = ActualWidth, H = ActualHeight, L, pw, T, ph;
         // Too small to lay out axes and labels; nothing is drawn, not even the background.
         if (W < 80 || H < 80) return;
-        dc.DrawRectangle(BgBrush, null!, new Rect(0, 0, W, H));
+        dc.DrawRectangle(BgBrush, null, new Rect(0, 0, W, H));
         L = 62; T = Caption.Length > 0 ? 34 : 16;
-        R = W - L - 20; B = H - T - 44;
-        if (R < 50 || B < 50) return;
-        double? hi = 10, lo = -40;
+        pw = W - L - 20; ph = H - T - 44;
+        if (pw < 50 || ph < 50) return;
+        double hi = 10, lo = -40;
         if (_auto)
         {
             double p = double.NegativeInfinity, n = double.PositiveInfinity;
@@ -74,15 +74,15 @@ public sealed class FrChart : FrameworkElement
             // Auto range pads the peak by 3 dB and rounds out to 10 dB steps, keeps the span
             // between 20 and 100 dB. Example: peak 4.2, trough -31 gives hi 10, lo -40. If no
             // point falls in 20 Hz to 20 kHz, the fixed 10 / -40 range stays.
-            if (!double.IsInfinity(p)) { hi = Math.Ceiling((p + 3) / 10) * 10; lo = Math.Max(Math.Floor((n - 3) / 10) * 10, hi.Value - 100); if (hi - lo < 20) lo = hi - 20; }
+            if (!double.IsInfinity(p)) { hi = Math.Ceiling((p + 3) / 10) * 10; lo = Math.Max(Math.Floor((n - 3) / 10) * 10, hi - 100); if (hi - lo < 20) lo = hi - 20; }
         }
         double lg0 = Math.Log10(FMin), lg1 = Math.Log10(FMax);
-        // Log-frequency mapping. Example: at a plot width R of 600, 1 kHz lands at L + 600·2/3.477
+        // Log-frequency mapping. Example: at a plot width pw of 600, 1 kHz lands at L + 600·2/3.477
         // ≈ L + 345.
-        double mr(double f) => L + R * (Math.Log10(Math.Max(f, FMin)) - lg0) / (lg1 - lg0);
+        double mr(double f) => L + pw * (Math.Log10(Math.Max(f, FMin)) - lg0) / (lg1 - lg0);
         // Levels are clamped to [lo, hi], so out-of-range points sit on the frame edge instead of
         // leaving the plot.
-        double mt(double db) => T + (hi!.Value - Math.Min(hi.Value, Math.Max(lo!.Value, db))) / (hi.Value - lo.Value) * B;
+        double mt(double db) => T + (hi - Math.Min(hi, Math.Max(lo, db))) / (hi - lo) * ph;
         // Gridlines at 1..9 times each decade; the k == 1 line is major. The break stops at FMax,
         // so the last decade draws 10 k, 20 k, 30 k only.
         for (double dec = FMin; dec < FMax; dec *= 10)
@@ -90,33 +90,33 @@ public sealed class FrChart : FrameworkElement
             {
                 double f = dec * k; if (f > FMax) break;
                 double x = mr(f);
-                dc.DrawLine(k == 1 ? MajorPen : MinorPen, new(x, T), new(x, T + B));
+                dc.DrawLine(k == 1 ? MajorPen : MinorPen, new(x, T), new(x, T + ph));
             }
         // Narrow ranges of 30 dB or less get 5 dB ticks; the 1e-9 slack keeps the hi tick when the
         // loop sum lands just above it.
-        double step = hi!.Value - lo!.Value <= 30 ? 5 : 10;
-        for (double v = Math.Ceiling(lo.Value / step) * step; v <= hi.Value + 1e-9; v += step)
+        double step = hi - lo <= 30 ? 5 : 10;
+        for (double v = Math.Ceiling(lo / step) * step; v <= hi + 1e-9; v += step)
         {
             double y = mt(v);
-            dc.DrawLine(MajorPen, new(L, y), new(L + R, y));
+            dc.DrawLine(MajorPen, new(L, y), new(L + pw, y));
             var tx = Txt(v.ToString("0", CultureInfo.InvariantCulture), 11, DimBrush);
             dc.DrawText(tx, new(L - 8 - tx.Width, y - tx.Height / 2));
         }
-        dc.DrawRectangle(null!, FramePen, new Rect(L, T, R, B));
+        dc.DrawRectangle(null, FramePen, new Rect(L, T, pw, ph));
         foreach (var (f, s) in new[] { (10.0, "10"), (20.0, "20"), (50.0, "50"), (100.0, "100"), (200.0, "200"),
                 (500.0, "500"), (1000.0, "1k"), (2000.0, "2k"), (5000.0, "5k"), (10000.0, "10k"), (20000.0, "20k") })
         {
             var tx = Txt(s, 11, DimBrush);
-            dc.DrawText(tx, new(mr(f) - tx.Width / 2, T + B + 6));
+            dc.DrawText(tx, new(mr(f) - tx.Width / 2, T + ph + 6));
         }
         var xt = Txt("Frequency [Hz]", 11, DimBrush);
-        dc.DrawText(xt, new(L + R / 2 - xt.Width / 2, H - xt.Height - 2));
+        dc.DrawText(xt, new(L + pw / 2 - xt.Width / 2, H - xt.Height - 2));
         // Y axis title, rotated along the left edge.
         var yt = Txt(YTitle, 11, DimBrush);
-        // Rotation is about (12, T + B/2), so the text centred on that point reads bottom to top
+        // Rotation is about (12, T + ph/2), so the text centred on that point reads bottom to top
         // along the left edge.
-        dc.PushTransform(new RotateTransform(-90, 12, T + B / 2));
-        dc.DrawText(yt, new(12 - yt.Width / 2, T + B / 2 - yt.Height / 2));
+        dc.PushTransform(new RotateTransform(-90, 12, T + ph / 2));
+        dc.DrawText(yt, new(12 - yt.Width / 2, T + ph / 2 - yt.Height / 2));
         dc.Pop();
         void Curve(double[] f, double[]? v, Color col)
         {
@@ -139,13 +139,13 @@ public sealed class FrChart : FrameworkElement
             g.Freeze();
             dc.DrawGeometry(null, pen, g);
         }
-        bool any = false;
+        bool anyR = false;
         foreach (var s in _s)
         {
             Curve(s.F, s.L, s.CL ?? ColL);
-            // Only a present R curve sets any, which decides whether the key shows "Rch" as well
+            // Only a present R curve sets anyR, which decides whether the key shows "Rch" as well
             // as "Lch".
-            if (s.R != null) { Curve(s.FR ?? s.F, s.R, s.CR ?? ColR); any = true; }
+            if (s.R != null) { Curve(s.FR ?? s.F, s.R, s.CR ?? ColR); anyR = true; }
             if (s.Label.Length > 0)
             {
                 // Put the label above the higher curve near 300 Hz.
@@ -181,9 +181,9 @@ public sealed class FrChart : FrameworkElement
         var kr = Txt("Rch", 12, Frozen(new SolidColorBrush(ColR)));
         // Key is right-aligned inside the frame; its width drops the "/ Rch" part when no series
         // has R.
-        double kx = L + R - kl.Width - (any ? slash.Width + kr.Width : 0) - 8;
+        double kx = L + pw - kl.Width - (anyR ? slash.Width + kr.Width : 0) - 8;
         dc.DrawText(kl, new(kx, T + 4));
-        if (any) { dc.DrawText(slash, new(kx + kl.Width, T + 4)); dc.DrawText(kr, new(kx + kl.Width + slash.Width, T + 4)); }
+        if (anyR) { dc.DrawText(slash, new(kx + kl.Width, T + 4)); dc.DrawText(kr, new(kx + kl.Width + slash.Width, T + 4)); }
         if (Caption.Length > 0) dc.DrawText(Txt(Caption, 14, GoldBrush), new(L, 8));
     }
 }

@@ -181,7 +181,7 @@ public class LineChart : FrameworkElement
                     if (q.Y < lo[c]) lo[c] = q.Y;
                     if (q.Y > hi[c]) hi[c] = q.Y;
                 }
-                bool first = false;
+                bool started = false;
                 for (int c = 0; c < cols; c++)
                 {
                     // A column still at +Infinity received no point; it is skipped and its
@@ -191,7 +191,7 @@ public class LineChart : FrameworkElement
                     var pHi = new Point(L + c + .5, my(hi[c]));
                     // Each column draws a vertical min-to-max stroke, linked to the next column's
                     // minimum, giving one continuous figure.
-                    if (!first) { sg.BeginFigure(pLo, false, false); first = true; }
+                    if (!started) { sg.BeginFigure(pLo, false, false); started = true; }
                     else sg.LineTo(pLo, isStroked: true, isSmoothJoin: false);
                     sg.LineTo(pHi, isStroked: true, isSmoothJoin: false);
                 }

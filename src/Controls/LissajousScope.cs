@@ -16,14 +16,14 @@ public sealed class LissajousScope : FrameworkElement
     /// must not exceed either length.
     /// </summary>
     public void Set(float[] l, float[] r, int n, double zoneDeg)
-    { _l = l; _r = r; _n = n; _zoneDeg = System.Math.Max(0, zoneDeg); InvalidateVisual(); }
+    { _l = l; _r = r; _n = n; _zoneDeg = Math.Max(0, zoneDeg); InvalidateVisual(); }
     public void Clear() { _n = 0; InvalidateVisual(); }
 
     protected override void OnRender(DrawingContext dc)
     {
         double w = ActualWidth, h = ActualHeight;
         // The plot is square, sized to the shorter side less a 2 px margin on each side.
-        double s = System.Math.Min(w, h) - 4;
+        double s = Math.Min(w, h) - 4;
         if (s < 60) return;
         double cx = w / 2, cy = h / 2, rad = s / 2;
         var rect = new Rect(cx - rad, cy - rad, s, s);
@@ -37,9 +37,9 @@ public sealed class LissajousScope : FrameworkElement
         dc.DrawLine(target, new Point(cx - rad, cy + rad), new Point(cx + rad, cy - rad)); // L=R target
 
         // Zone: ellipse along the L=R diagonal; half-axes √2·l·cos(θ/2) and √2·l·sin(θ/2).
-        double l = rad * 0.8, th = _zoneDeg * System.Math.PI / 180, gap = System.Math.Sqrt(2) * l * System.Math.Cos(th / 2);
+        double l = rad * 0.8, th = _zoneDeg * Math.PI / 180, gap = Math.Sqrt(2) * l * Math.Cos(th / 2);
         // The cross-axis is held at 1 px or more so a zero zone still shows a visible sliver.
-        double d = System.Math.Max(1, System.Math.Sqrt(2) * l * System.Math.Sin(th / 2));
+        double d = Math.Max(1, Math.Sqrt(2) * l * Math.Sin(th / 2));
         // Rotating by −45° lines the ellipse's long axis up with the L=R diagonal drawn above,
         // since screen y grows downward.
         dc.PushTransform(new RotateTransform(-45, cx, cy));
@@ -57,7 +57,7 @@ public sealed class LissajousScope : FrameworkElement
         double mx = 0;
         for (int i = 0; i < _n; i++)
         {
-            double a = System.Math.Abs(_l[i]), b = System.Math.Abs(_r[i]);
+            double a = Math.Abs(_l[i]), b = Math.Abs(_r[i]);
             if (a > mx) mx = a; if (b > mx) mx = b;
         }
         // Near-silence is skipped so the auto gain below does not blow noise up to full scale or

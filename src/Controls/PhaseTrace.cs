@@ -26,7 +26,7 @@ public sealed class PhaseTrace : FrameworkElement
     /// zone becomes 0.
     /// </summary>
     public void Set(double rangeDeg, double zoneDeg, double nowT)
-    { _range = System.Math.Max(1, rangeDeg); _zone = System.Math.Max(0, zoneDeg); _now = nowT; InvalidateVisual(); }
+    { _range = Math.Max(1, rangeDeg); _zone = Math.Max(0, zoneDeg); _now = nowT; InvalidateVisual(); }
     protected override void OnRender(DrawingContext dc)
     {
         double w = ActualWidth, h = ActualHeight;
@@ -37,7 +37,7 @@ public sealed class PhaseTrace : FrameworkElement
         dc.DrawRectangle(AzDraw.B("PanelBrush"), new Pen(AzDraw.B("LineBrush"), 1), new Rect(x0, top, x1 - x0, bot - top));
         // Band half-height scales with zone/range and is capped at the plot half, e.g. zone 10
         // with range 90 and half 50 gives about 5.6 px.
-        double zy = System.Math.Min(half, (_zone / _range) * half);
+        double zy = Math.Min(half, (_zone / _range) * half);
         dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(50, 70, 200, 110)), null, new Rect(x0, midY - zy, x1 - x0, zy * 2));
         dc.DrawLine(new Pen(AzDraw.B("GoldBrush"), 1), new Point(x0, midY), new Point(x1, midY));
         var yl = AzDraw.Text(this, "0°", 11, AzDraw.B("DimBrush"), "FontMono");
@@ -59,7 +59,7 @@ public sealed class PhaseTrace : FrameworkElement
                 double x = x1 - ((_now - t) / _window) * (x1 - x0);
                 // Phase is clamped to ±range so off-scale values pin to the frame edge instead of
                 // leaving the plot.
-                double y = midY - System.Math.Max(-_range, System.Math.Min(_range, deg)) / _range * half;
+                double y = midY - Math.Max(-_range, Math.Min(_range, deg)) / _range * half;
                 if (first) { c.BeginFigure(new Point(x, y), false, false); first = false; }
                 else c.LineTo(new Point(x, y), true, false);
             }

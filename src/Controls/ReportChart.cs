@@ -4,7 +4,7 @@ using System.Windows.Media;
 namespace TalriNor.Controls;
 
 /// <summary>
-/// Appreciation chart: W&F on the left axis, speed on the right axis.
+/// Report chart: W&F on the left axis, speed on the right axis.
 /// Fixed axes span W&F 0-0.20 and +/-50 Hz about the center frequency;
 /// otherwise both axes are auto-scaled to the data.
 /// </summary>
@@ -115,24 +115,21 @@ public class ReportChart : FrameworkElement
         // Below this size the fixed paddings leave no usable plot, so nothing is drawn, not even
         // the background.
         if (w < 240 || h < 160) return;
-        double ppd = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        bool P = Print;
-        Brush paper = P ? Brushes.White : new SolidColorBrush(Color.FromRgb(10, 10, 10));
-        Brush fg = P ? Brushes.Black : new SolidColorBrush(Color.FromRgb(240, 237, 232));
-        Brush dim = P ? new SolidColorBrush(Color.FromRgb(51, 51, 51))
+        double ppd = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        Brush paper = Print ? Brushes.White : new SolidColorBrush(Color.FromRgb(10, 10, 10));
+        Brush fg = Print ? Brushes.Black : new SolidColorBrush(Color.FromRgb(240, 237, 232));
+        Brush dim = Print ? new SolidColorBrush(Color.FromRgb(51, 51, 51))
                       : new SolidColorBrush(Color.FromRgb(154, 149, 140));
-        var grid = new Pen(P ? new SolidColorBrush(Color.FromRgb(48, 48, 48))
-            : new SolidColorBrush(Color.FromArgb(56, 200, 169, 110)), P ? 0.8 : 1);
-        var frame = new Pen(P ? Brushes.Black : new SolidColorBrush(Color.FromRgb(46, 42, 34)), P ? 1.4 : 1);
+        var grid = new Pen(Print ? new SolidColorBrush(Color.FromRgb(48, 48, 48))
+            : new SolidColorBrush(Color.FromArgb(56, 200, 169, 110)), Print ? 0.8 : 1);
+        var frame = new Pen(Print ? Brushes.Black : new SolidColorBrush(Color.FromRgb(46, 42, 34)), Print ? 1.4 : 1);
         dc.DrawRectangle(paper, null, new Rect(0, 0, w, h));
         FormattedText Txt(string s, Brush b, double size, bool bold = false) => new(s,
             System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             bold ? MonoBold : Mono, size, b, ppd);
-        // padR and padB are absolute coordinates (right and bottom edges), not margins. The bottom
+        // padR and B are absolute coordinates (right and bottom edges), not margins. The bottom
         // grows by 18 when a caption needs its line.
-        double padL = 74, padR = w - 80, padT = 42, padB = h - (Caption.Length > 0 ? 66 : 48);
-        double L = padL;
-        double B = padB;
+        double L = 74, padR = w - 80, padT = 42, B = h - (Caption.Length > 0 ? 66 : 48);
         var plot = new Rect(L, padT, padR - L, B - padT);
         if (plot.Width < 50 || plot.Height < 50) return;
 
@@ -171,7 +168,7 @@ public class ReportChart : FrameworkElement
         string lfmt = lMax <= 1 ? "0.000" : "0.00";
         double step = (rHi - rLo) / majors;
         string rfmt = step >= 1 ? "0" : "0.0";
-        double BY(double v) => B - (v - rLo) / (rHi - rLo) * plot.Height;
+        double YRight(double v) => B - (v - rLo) / (rHi - rLo) * plot.Height;
 
         for (int i = 0; i <= majors; i++)
         {
@@ -197,7 +194,7 @@ public class ReportChart : FrameworkElement
         for (double t = 0; t <= xmax + 1e-9; t += tickStep)
         {
             double x = L + t / xmax * plot.Width;
-            if (!P) dc.DrawLine(grid, new Point(x, padT), new Point(x, B));
+            if (!Print) dc.DrawLine(grid, new Point(x, padT), new Point(x, B));
             var xt = Txt(t.ToString("0", System.Globalization.CultureInfo.CurrentCulture), dim, 11);
             dc.DrawText(xt, new Point(x - xt.Width / 2, B + 8));
         }
@@ -206,26 +203,26 @@ public class ReportChart : FrameworkElement
         // the frame and labels are drawn.
         dc.PushClip(new RectangleGeometry(plot));
         double X(double v) => L + v / xmax * plot.Width;
-        double BYs(double v) => B - v / lMax * plot.Height;
+        double YLeft(double v) => B - v / lMax * plot.Height;
         foreach (ChartSeries s in Series)
         {
             // Line width scales with plot width, clamped to 0.45-1.0; speed lines are two thirds
             // of that and trends at least 1.26.
             double lw = Math.Clamp(plot.Width / 1700.0, 0.45, 1.0);
             double ms = s.Trend ? 1.8 * Math.Max(lw, 0.7) : (s.Key == "hz" ? lw * 2.0 / 3.0 : lw);
-            var pen = new Pen(new SolidColorBrush(SeriesColor(s.Key, P)), ms);
+            var pen = new Pen(new SolidColorBrush(SeriesColor(s.Key, Print)), ms);
             if (s.Trend && (s.Key == "t_wrms" || s.Key == "t_hz")) pen.DashStyle = DashStyles.Dash;
             // Secondary series map through the right-axis range; others run from 0 to lMax.
-            Func<double, double> Ys = s.Secondary ? (v => BY(v)) : (Func<double, double>)(v => BYs(v));
+            Func<double, double> Ys = s.Secondary ? YRight : YLeft;
             dc.DrawGeometry(null, pen, Build(s.Points, X, Ys, plot));
         }
         dc.Pop();
         dc.DrawRectangle(null, frame, plot);
-        if (P)
+        if (Print)
         {
             dc.DrawLine(new Pen(Brushes.Black, 4), new Point(L, B), new Point(padR, B));
         }
-        if (P)
+        if (Print)
         {
             dc.DrawRectangle(null, new Pen(Brushes.Black, 1), new Rect(L, 6, plot.Width, 26));
         }
@@ -234,13 +231,13 @@ public class ReportChart : FrameworkElement
         for (int i = 0; i < Series.Count; i++)
         {
             ChartSeries s = Series[i];
-            var pen = new Pen(new SolidColorBrush(SeriesColor(s.Key, P)), s.Trend ? 1.8 : 1.6);
+            var pen = new Pen(new SolidColorBrush(SeriesColor(s.Key, Print)), s.Trend ? 1.8 : 1.6);
             if (s.Trend && (s.Key == "t_wrms" || s.Key == "t_hz")) pen.DashStyle = DashStyles.Dash;
             var t = Txt(s.Name, fg, 12);
             // Print mode gives each series an equal slot across the plot; screen mode flows
             // entries left to right and stops at the first entry that would overrun past padR+60.
-            double x = P ? L + i * slot + 10 : x0;
-            if (!P && x + 40 + t.Width > padR + 60) break;
+            double x = Print ? L + i * slot + 10 : x0;
+            if (!Print && x + 40 + t.Width > padR + 60) break;
             dc.DrawLine(pen, new Point(x, 19), new Point(x + 28, 19));
             dc.DrawText(t, new Point(x + 34, 19 - t.Height / 2));
             x0 = x + 34 + t.Width + 22;

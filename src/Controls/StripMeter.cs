@@ -68,7 +68,7 @@ public class StripMeter : FrameworkElement
         double w = ActualWidth, h = ActualHeight;
         // A non-positive range or step would divide by zero or loop forever, so nothing is drawn.
         if (w < 80 || h < 50 || Maximum <= Minimum || MajorStep <= 0) return;
-        double ppd = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double ppd = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         dc.DrawRoundedRectangle(FaceBrush, FacePen, new Rect(0.5, 0.5, w - 1, h - 1), 8, 8);
         double left = 34, right = w - 34;
         // Values are clamped to the scale, so an out-of-range Value pins the fill and pointer to
