@@ -205,7 +205,7 @@ public static class ReportPdf
         }
         // The chart: both W&F curves on the left axis, the speed on the right axis,
         // plus a trend line for each
-        string using_ = Loc.T("rep.lin");
+        string trendName = Loc.T("rep.lin");
         var plot = new Controls.ReportChart
         {
             Width = 1500, Height = 798, Print = false,
@@ -214,9 +214,9 @@ public static class ReportPdf
                 new Controls.ChartSeries { Key = "wrms", Name = "WRMS", Points = w.Wrms },
                 new Controls.ChartSeries { Key = "din", Name = "DIN Wtd", Points = w.Peak },
                 new Controls.ChartSeries { Key = "hz", Name = "Hz", Points = w.Hz, Secondary = true },
-                new Controls.ChartSeries { Key = "t_wrms", Name = using_ + " (WRMS)", Points = Trend(w.Wrms), Trend = true },
-                new Controls.ChartSeries { Key = "t_din", Name = using_ + " (DIN Wtd)", Points = Trend(w.Peak), Trend = true },
-                new Controls.ChartSeries { Key = "t_hz", Name = using_ + " (Hz)", Points = Trend(w.Hz), Secondary = true, Trend = true },
+                new Controls.ChartSeries { Key = "t_wrms", Name = trendName + " (WRMS)", Points = Trend(w.Wrms), Trend = true },
+                new Controls.ChartSeries { Key = "t_din", Name = trendName + " (DIN Wtd)", Points = Trend(w.Peak), Trend = true },
+                new Controls.ChartSeries { Key = "t_hz", Name = trendName + " (Hz)", Points = Trend(w.Hz), Secondary = true, Trend = true },
             },
             FixedAxes = true,
             CenterHz = Math.Abs(w.RefHz - 3150) < Math.Abs(w.RefHz - 3000) ? 3150 : 3000,

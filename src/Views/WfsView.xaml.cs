@@ -53,7 +53,7 @@ public partial class WfsView : UserControl, IDisposable
 	int _chan;
 	string? _asioDriver;
 	readonly List<float> _raw = [];     // průběh rychlosti ~400 Hz pro FFT
-	const double DemoFs = 400.0;
+	const double RawFs = 400.0;
 	// syntetická kazeta: nominál + pomalé plavání + slabé periodicity
 	static readonly double[] HfF = [12.3, 19, 31.5, 38, 46.2, 63];
 	static readonly double[] HfA = [0.012, 0.020, 0.045, 0.030, 0.025, 0.020];
@@ -171,8 +171,8 @@ public partial class WfsView : UserControl, IDisposable
 			t.TextAlignment = TextAlignment.Center;
 			return t;
 		}
-		var short_ = id == "zx9" ? "ZX-9" : prof.Title.Replace("Nakamichi ", "");
-		return new TextBlock { Text = "Nakamichi\n" + short_, TextAlignment = TextAlignment.Center };
+		var shortTitle = id == "zx9" ? "ZX-9" : prof.Title.Replace("Nakamichi ", "");
+		return new TextBlock { Text = "Nakamichi\n" + shortTitle, TextAlignment = TextAlignment.Center };
 	}
 
 	void BuildModelButtons()
@@ -355,13 +355,13 @@ public partial class WfsView : UserControl, IDisposable
 	/// <summary>Doplní syntetický raw na ~400 Hz a vrátí (odchylka %, WRMS %).</summary>
 	(double speed, double wrms) DemoStep(double t)
 	{
-		var spec = (_mech.Id == "none" ? MechProfile.All.First(@as => @as.Id == "classic") : _mech)
+		var spec = (_mech.Id == "none" ? MechProfile.All.First(m => m.Id == "classic") : _mech)
 			.Expected(1.0).Where(e => e.Hz > 0).Select(e => e.Hz).ToArray();
 		double[] shapeLevel = [0.020, 0.013, 0.026, 0.012, 0.010];
-		int target = (int)(t * DemoFs);
+		int target = (int)(t * RawFs);
 		for (int n = _raw.Count; n < target; n++)
 		{
-			double tt = n / DemoFs;
+			double tt = n / RawFs;
 			_walk += 0.0009 * Gauss() - 0.0004 * _walk;   // pomalé plavání nominálu
 			double s = -0.12 + 0.35 * Math.Exp(-tt / 240.0) + _walk;
 			s += 0.018 * Math.Sin(2 * Math.PI * 0.45 * tt + 0.7)
@@ -487,9 +487,9 @@ public partial class WfsView : UserControl, IDisposable
 
 	void RedrawTime(double t)
 	{
-		double windowStart = _window > 0 ? _window : Math.Max(NoSignalStopSec, t);
-		double to = Math.Max(t, windowStart);
-		double from = _window > 0 ? to - windowStart : 0;
+		double span = _window > 0 ? _window : Math.Max(NoSignalStopSec, t);
+		double to = Math.Max(t, span);
+		double from = _window > 0 ? to - span : 0;
 		if (_window == 0) to = Math.Max(NoSignalStopSec, t);
 		var pts = new List<Point>();
 		double m = 0.1;
@@ -497,18 +497,18 @@ public partial class WfsView : UserControl, IDisposable
 		{
 			// okno do 60 s: surový průběh bez střední hodnoty
 			int cnt = _raw.Count;
-			int fromIdx = Math.Max(0, cnt - (int)(_window * DemoFs));
+			int fromIdx = Math.Max(0, cnt - (int)(_window * RawFs));
 			double lmean = 0;
 			for (int i = fromIdx; i < cnt; i++) lmean += _raw[i];
 			lmean /= Math.Max(1, cnt - fromIdx);
 			for (int i = fromIdx; i < cnt; i++)
 			{
 				double v = _raw[i] - lmean;
-				pts.Add(new Point(i / DemoFs, v));
+				pts.Add(new Point(i / RawFs, v));
 				m = Math.Max(m, Math.Abs(v));
 			}
-			to = Math.Max(t, windowStart);
-			from = to - windowStart;
+			to = Math.Max(t, span);
+			from = to - span;
 		}
 		else
 		{
@@ -526,7 +526,7 @@ public partial class WfsView : UserControl, IDisposable
 
 	void RedrawSpectrum()
 	{
-		var spec = Spectrum.Welch(_raw, DemoFs, _specWin, 0.5, 0.2, 100.0, 4);
+		var spec = Spectrum.Welch(_raw, RawFs, _specWin, 0.5, 0.2, 100.0, 4);
 		int key = spec.Count * 1000 + (int)_specWin;
 		if (spec.Count > 0)
 		{
@@ -540,9 +540,8 @@ public partial class WfsView : UserControl, IDisposable
 			spec = spec.Select((q, i) => new Point(q.X, _specAvg[i])).ToList();
 		}
 		UpdatePeriodicity(spec);
-		double top = _wfRange;
 		SpecChart.XTicks = [0.2, 0.4, 0.6, 0.8, 1, 2, 4, 6, 8, 10, 20, 40, 60, 80, 100];
-		SpecChart.SetData(spec, 0.2, 100.0, 0, top);
+		SpecChart.SetData(spec, 0.2, 100.0, 0, _wfRange);
 	}
 
 	/// <summary>Hledá dominantní špičku spektra nad 0,5 Hz, výraznou vůči mediánu pásma.</summary>
