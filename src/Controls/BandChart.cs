@@ -114,7 +114,7 @@ public class BandChart : FrameworkElement
 
         // One slot per entry of PbCore.Centers; a series array longer than this would be drawn
         // past the frame's right edge.
-        int nb = PbCore.Centers.Length;                 // bars per series cell
+        int nb = PbCore.Centers.Length;                      // bars per series cell
         double slot = pw / nb;                               // bar cell width
         double bot = _top - _span;                           // value-axis floor (scale top is _top)
         // Values are clamped to the range from floor to top before mapping, e.g. top 5, span 20,

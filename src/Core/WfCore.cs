@@ -13,7 +13,8 @@ namespace TalriNor.Core;
 /// </summary>
 public sealed class WfCore
 {
-    private const double RawFs = 400;
+    /// <summary>Rate of the raw speed stream that DrainRaw hands out.</summary>
+    public const double RawFs = 400;
     private const double MidFs = 4800;
     private const int Block = 12;                    // MidFs / RawFs
     private const double FloorAmp = 0.00316;         // −50 dBFS

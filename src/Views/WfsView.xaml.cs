@@ -53,7 +53,7 @@ public partial class WfsView : UserControl, IDisposable
 	int _chan;
 	string? _asioDriver;
 	readonly List<float> _raw = [];     // průběh rychlosti ~400 Hz pro FFT
-	const double RawFs = 400.0;
+	const double RawFs = WfCore.RawFs;
 	// syntetická kazeta: nominál + pomalé plavání + slabé periodicity
 	static readonly double[] HfF = [12.3, 19, 31.5, 38, 46.2, 63];
 	static readonly double[] HfA = [0.012, 0.020, 0.045, 0.030, 0.025, 0.020];
